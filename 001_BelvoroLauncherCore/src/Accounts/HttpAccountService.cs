@@ -1,0 +1,58 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Belvoro.Launcher.Core.Json;
+
+namespace Belvoro.Launcher.Core.Accounts;
+
+public interface IAccountService
+{
+    Task<AccountCreationResult> CreateAccountAsync(string login, string password, CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// Client de l'API de comptes : <c>POST {base}accounts</c> avec <c>{"login","password"}</c> ;
+/// la reponse porte <c>{"message"}</c>, le succes ou le motif du refus. Le mot de passe ne va
+/// que dans le corps de la requete : jamais journalise ni ecrit.
+/// </summary>
+public sealed class HttpAccountService(Uri baseUri) : IAccountService
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    public async Task<AccountCreationResult> CreateAccountAsync(string login, string password, CancellationToken cancellationToken)
+    {
+        HttpResponseMessage response;
+        try
+        {
+            response = await Http.PostAsJsonAsync(new Uri(baseUri, "accounts"), new AccountRequest(login, password), LauncherJson.Read, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (HttpRequestException exception)
+            when (exception.HttpRequestError is HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError)
+        {
+            // No connection was made, so nothing left the machine.
+            return new AccountCreationResult(false, $"Le serveur de comptes est injoignable ({baseUri.Authority}).");
+        }
+
+        using (response)
+        {
+            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            string? message = null;
+            try
+            {
+                message = JsonSerializer.Deserialize<AccountAnswer>(body, LauncherJson.Read)?.Message;
+            }
+            catch (JsonException)
+            {
+                // An answer that is not JSON keeps the generic text below.
+            }
+
+            return new AccountCreationResult(
+                response.IsSuccessStatusCode,
+                message ?? $"Reponse inattendue du serveur de comptes ({(int)response.StatusCode}).");
+        }
+    }
+
+    private sealed record AccountRequest(string Login, string Password);
+
+    private sealed record AccountAnswer(string? Message);
+}

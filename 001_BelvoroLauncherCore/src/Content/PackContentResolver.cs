@@ -1,0 +1,87 @@
+using System.Text.Json;
+using Belvoro.Launcher.Core.Install;
+using Belvoro.Launcher.Core.Json;
+using Belvoro.Launcher.Core.Remote;
+
+namespace Belvoro.Launcher.Core.Content;
+
+/// <summary>
+/// Fichiers attendus des packs : les entrees du manifeste sous les prefixes d'un pack (verifiables
+/// par empreinte), puis les noms de sa liste de fichiers, places sous son prefixe cible
+/// (verifiables par presence seulement).
+/// </summary>
+public sealed class PackContentResolver(IContentSource source)
+{
+    public async Task<IReadOnlyList<ExpectedFile>> ResolveAsync(
+        IReadOnlyList<RemotePack> packs,
+        IProgress<PlanProgress>? progress,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(packs);
+        // Packs usually share one manifest: each path is read once for the whole call.
+        var manifests = new Dictionary<string, Manifest>(ContentPath.Comparer);
+        var files = new List<ExpectedFile>();
+        var packsDone = 0;
+
+        foreach (var pack in packs)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            progress?.Report(new PlanProgress(pack.ManifestPath, packsDone, packs.Count, 0, 0));
+
+            if (pack.PathPrefixes.Count > 0)
+            {
+                if (!manifests.TryGetValue(pack.ManifestPath, out var manifest))
+                {
+                    manifest = await ReadManifestAsync(pack.ManifestPath, cancellationToken).ConfigureAwait(false);
+                    manifests[pack.ManifestPath] = manifest;
+                }
+
+                foreach (var entry in manifest.Files)
+                {
+                    if (pack.PathPrefixes.Any(prefix => entry.Path.StartsWith(prefix, StringComparison.Ordinal)))
+                    {
+                        ContentPath.EnsureRelative(entry.Path);
+                        files.Add(new ExpectedFile(entry.Path, entry.Size, entry.Sha256, pack.Id, HashVerifiable: true));
+                    }
+                }
+            }
+
+            if (pack.FileListPath is not null)
+            {
+                await using var stream = await source.OpenAsync(pack.FileListPath, cancellationToken).ConfigureAwait(false);
+                using var reader = new StreamReader(stream);
+                var prefix = pack.FileListTargetPrefix.TrimEnd('/');
+                while (await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false) is { } line)
+                {
+                    var name = line.Trim();
+                    if (name.Length == 0)
+                    {
+                        continue;
+                    }
+
+                    var path = prefix + "/" + name;
+                    ContentPath.EnsureRelative(path);
+                    // A listed name has no declared size or hash: only its presence can be checked.
+                    files.Add(new ExpectedFile(path, 0, string.Empty, pack.Id, HashVerifiable: false));
+                }
+            }
+
+            packsDone++;
+        }
+
+        progress?.Report(new PlanProgress(string.Empty, packsDone, packs.Count, 0, 0));
+        return files;
+    }
+
+    private async Task<Manifest> ReadManifestAsync(string path, CancellationToken cancellationToken)
+    {
+        await using var stream = await source.OpenAsync(path, cancellationToken).ConfigureAwait(false);
+        return await JsonSerializer.DeserializeAsync<Manifest>(stream, LauncherJson.Read, cancellationToken).ConfigureAwait(false)
+               ?? throw new InvalidDataException($"Manifeste vide : « {path} ».");
+    }
+
+    /// <summary>Format de <c>manifest.json</c> : <c>{"files":[{"path","size","sha256"}]}</c>.</summary>
+    private sealed record Manifest(IReadOnlyList<ManifestEntry> Files);
+
+    private sealed record ManifestEntry(string Path, long Size, string Sha256);
+}

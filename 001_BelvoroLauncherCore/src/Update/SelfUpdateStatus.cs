@@ -1,0 +1,7 @@
+namespace Belvoro.Launcher.Core.Update;
+
+public enum SelfUpdateStatus
+{
+    UpToDate,
+    UpdateAvailable,
+}
