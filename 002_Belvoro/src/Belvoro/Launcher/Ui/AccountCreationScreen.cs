@@ -92,9 +92,9 @@ internal sealed partial class AccountCreationScreen : Control
     /// <summary>
     /// Recensement de controle : chaque rang expose un libelle lisible.
     /// </summary>
-    internal IReadOnlyList<(string Label, Control Control)> DescribeNodes()
+    internal IReadOnlyList<(string Label, Control Node)> DescribeNodes()
     {
-        var rows = new List<(string Label, Control Control)>
+        var rows = new List<(string Label, Control Node)>
         {
             ("compte — voile", veil),
             ("compte — carte", card),

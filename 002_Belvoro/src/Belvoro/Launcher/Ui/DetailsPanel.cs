@@ -28,7 +28,7 @@ internal sealed partial class DetailsPanel : PanelContainer
 
     public DetailsPanel()
     {
-        AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateBox(ChroniqueTheme.Inset, ChroniqueTheme.BorderSoft, radius: 10, weight: 1, shadow: 0f));
+        AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateBox(ChroniqueTheme.Inset, ChroniqueTheme.BorderSoft, radius: 10, borderWidth: 1, contentMargin: 0f));
 
         var body = new MarginContainer { MouseFilter = MouseFilterEnum.Ignore };
         body.AddThemeConstantOverride("margin_left", (int)SideMargin);
@@ -52,7 +52,7 @@ internal sealed partial class DetailsPanel : PanelContainer
         cancel.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         // Stays disabled until BeginOperation arms it.
         cancel.Disabled = true;
-        ChroniqueTheme.StyleButton(cancel, ghost: false, fontSize: 16, ChroniqueTheme.ButtonFormat.Compact);
+        ChroniqueTheme.StyleButton(cancel, primary: false, fontSize: 16, ChroniqueTheme.ButtonFormat.Compact);
         // The cancel button sits at the end of the rate row, because the value label expands and
         // fills the space before it.
         rateRow.AddChild(cancel);

@@ -316,14 +316,14 @@ internal sealed partial class MainScreen : Control
         // Removal moves no bytes, so it is measured by files alone; verification shows a full bar.
         var ratio = progress.Phase switch
         {
-            InstallPhase.Removing => RatioOf(0, 0, progress.FilesDone, progress.FilesTotal),
+            InstallPhase.Deleting => RatioOf(0, 0, progress.FilesDone, progress.FilesTotal),
             InstallPhase.Verifying => 1,
             _ => RatioOf(progress.BytesDone, progress.BytesTotal, progress.FilesDone, progress.FilesTotal),
         };
 
         primarySlot.ShowProgress(ratio);
         details.Report(
-            progress.Phase == InstallPhase.Removing ? $"Suppression : {progress.CurrentFile}" : progress.CurrentFile,
+            progress.Phase == InstallPhase.Deleting ? $"Suppression : {progress.CurrentFile}" : progress.CurrentFile,
             progress.BytesDone, progress.BytesTotal, progress.FilesDone, progress.FilesTotal);
     }
 
@@ -853,7 +853,7 @@ internal sealed partial class MainScreen : Control
 
         // Every stage other than UpToDate, including Interrupted and NotInstalled, goes through
         // the same quick install.
-        StartInstall(VerificationMode.Quick, activity: "Mise a jour en cours…");
+        StartInstall(VerificationMode.SizeOnly, activity: "Mise a jour en cours…");
     }
 
     private void OnCancelPressed()

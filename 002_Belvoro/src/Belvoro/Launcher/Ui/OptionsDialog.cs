@@ -164,7 +164,7 @@ internal sealed partial class OptionsDialog : Control
     }
 
     /// <summary>Les lignes de l'onglet PACKS : identifiant, obligation, ligne et commande.</summary>
-    internal IReadOnlyList<(string Id, bool Required, OptionRow Row, ChroniqueSwitch Toggle)> DescribePackRows()
+    internal IReadOnlyList<(string Id, bool Required, OptionRow Row, ChroniqueSwitch Switch)> DescribePackRows()
     {
         return packRows
             .Select(row => (row.Id, row.Required, row.Row, row.Toggle))

@@ -85,11 +85,11 @@ internal sealed partial class PrimaryActionSlot : Control
     /// Back to the action state: the button is shown and the bar and percent are hidden, so exactly
     /// one state is visible at a time.
     /// </summary>
-    public void ShowAction(string text, bool enabled, string tooltip)
+    public void ShowAction(string text, bool enabled, string hint)
     {
         action.Text = text;
         action.Disabled = !enabled;
-        action.TooltipText = tooltip;
+        action.TooltipText = hint;
         // A disabled action keeps the plain arrow so the cursor does not suggest it can be
         // clicked.
         action.MouseDefaultCursorShape = enabled ? CursorShape.PointingHand : CursorShape.Arrow;

@@ -388,7 +388,7 @@ internal sealed partial class SelfTest : Node
         // 3 of 12 files would give 25 %, while 4 500 000 of 12 000 000 bytes gives 37.5 %,
         // displayed as 38 %; the expected text below therefore checks a byte-based percentage
         // rounded to an integer.
-        screen.ApplyInstallProgress(new InstallProgress(InstallPhase.Copy, "gfx/icone-1005.png", 3, 12, 4_500_000, 12_000_000));
+        screen.ApplyInstallProgress(new InstallProgress(InstallPhase.Copying, "gfx/icone-1005.png", 3, 12, 4_500_000, 12_000_000));
         await WaitFrames(1);
 
         var workingRect = screen.PrimarySlot.GetRect();

@@ -5,8 +5,8 @@ namespace BrabeVio.App.PreGame;
 
 internal sealed record ConnectionSettings(string Host, int Port)
 {
-    private const string HostEnvironmentVariable = "BELVORO_AUTH_HOST";
-    private const string PortEnvironmentVariable = "BELVORO_AUTH_PORT";
+    internal const string HostEnvironmentVariable = "BELVORO_AUTH_HOST";
+    internal const string PortEnvironmentVariable = "BELVORO_AUTH_PORT";
     private const string DefaultHost = "127.0.0.1";
     private const int DefaultPort = 502;
 

@@ -29,7 +29,7 @@ public partial class ChroniqueImageSlot : PanelContainer
         ClipContents = Fill;
         AddThemeStyleboxOverride("panel", Frameless
             ? new StyleBoxEmpty()
-            : ChroniqueTheme.CreateBox(ChroniqueTheme.Surface2, ChroniqueTheme.BorderSoft, radius: 10, borderWidth: 1, padding: 4));
+            : ChroniqueTheme.CreateBox(ChroniqueTheme.Surface2, ChroniqueTheme.BorderSoft, radius: 10, borderWidth: 1, contentMargin: 4));
 
         // IgnoreSize lets the texture shrink to the slot instead of forcing the slot up to the
         // image's pixel size.
@@ -39,7 +39,7 @@ public partial class ChroniqueImageSlot : PanelContainer
 
         _placeholder = new Label { Text = SlotId, AutowrapMode = TextServer.AutowrapMode.WordSmart, MouseFilter = MouseFilterEnum.Ignore };
         _placeholder.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        ChroniqueTheme.StyleLabel(_placeholder, size: 13, color: ChroniqueTheme.InkMuted, font: ChroniqueTheme.Vt323, align: HorizontalAlignment.Center);
+        ChroniqueTheme.StyleLabel(_placeholder, fontSize: 13, color: ChroniqueTheme.InkMuted, font: ChroniqueTheme.Vt323, alignment: HorizontalAlignment.Center);
         AddChild(_placeholder);
 
         // Applies any texture set before the slot was ready, including the exported one.

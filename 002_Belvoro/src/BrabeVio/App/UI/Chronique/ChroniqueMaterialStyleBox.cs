@@ -11,7 +11,7 @@ internal static class ChroniqueMaterialStyleBox
     private static readonly Dictionary<string, ImageTexture> Cache = new();
 
     /// Linear gradient fill, rounded corners, optional coloured rings.
-    public static StyleBoxTexture Linear(Color start, Color end, float angleDegrees, int radius, float contentMargin, params (int Width, Color Color)[] rings)
+    public static StyleBoxTexture Linear(Color start, Color end, float angleDegrees, int radius = 0, float contentMargin = 0, params (int Width, Color Color)[] rings)
     {
         return Bake(start, end, angleDegrees, false, false, new ChroniqueCornerRadii(radius, radius, radius, radius), contentMargin, rings);
     }
@@ -29,7 +29,7 @@ internal static class ChroniqueMaterialStyleBox
     }
 
     /// Flat fill with 45° hatch stripes inside a one-pixel border.
-    public static StyleBoxTexture Hatched(Color background, Color hatch, Color border, int radius, float contentMargin)
+    public static StyleBoxTexture Hatched(Color background, Color hatch, Color border, int radius, float contentMargin = 0)
     {
         return Bake(background, background, 0f, false, true, new ChroniqueCornerRadii(radius, radius, radius, radius), contentMargin,
             new[] { (1, border), (0, hatch) });

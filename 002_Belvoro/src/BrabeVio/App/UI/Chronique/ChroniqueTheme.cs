@@ -277,7 +277,7 @@ internal static partial class ChroniqueTheme
     /// uniforme.
     /// </summary>
     public static StyleBoxFlat CreateBox(
-        Color background, Color border, int radius, int borderWidth, float contentMargin)
+        Color background, Color border, int radius, int borderWidth = 0, float contentMargin = 0)
     {
         int snapped = SnapRadius(radius);
         var box = new StyleBoxFlat
@@ -844,6 +844,29 @@ internal static partial class ChroniqueTheme
     }
 
     private static readonly System.Collections.Generic.Dictionary<string, Texture2D> CheckTextureCache = new();
+
+    /// <summary>
+    /// Case de 18 px aux couleurs de la palette active : bord d'accent au survol, coeur d'accent
+    /// cochee. Une texture par etat et par palette.
+    /// </summary>
+    public static Texture2D CreateCheckTexture(bool isChecked, bool hovered)
+    {
+        string key = $"{_active.Name}|{isChecked}|{hovered}";
+        if (CheckTextureCache.TryGetValue(key, out Texture2D? cached)) return cached;
+        const int size = 18;
+        var image = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
+        Color edge = hovered ? Accent : Border;
+        for (int y = 0; y < size; y++)
+        for (int x = 0; x < size; x++)
+        {
+            bool rim = x < 2 || y < 2 || x >= size - 2 || y >= size - 2;
+            bool core = isChecked && x >= 5 && y >= 5 && x < size - 5 && y < size - 5;
+            image.SetPixel(x, y, rim ? edge : core ? Accent : Inset);
+        }
+        Texture2D texture = ImageTexture.CreateFromImage(image);
+        CheckTextureCache[key] = texture;
+        return texture;
+    }
 
     internal enum ButtonFormat
     {
