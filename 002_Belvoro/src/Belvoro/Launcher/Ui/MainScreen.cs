@@ -987,13 +987,14 @@ internal sealed partial class MainScreen : Control
 
     /// <summary>
     /// After a cancel the analysis reruns so the button reflects what remains on disk;
-    /// StartAnalysis opens a new scope, so it must come after the cancelled one ended.
+    /// StartAnalysis opens a new scope, so it must come after the cancelled one ended. The
+    /// message follows it, so the busy state does not overwrite it before the analysis ends.
     /// </summary>
     private void OnWorkCancelled()
     {
-        SetMessage("Operation annulee.", MessageTone.Quiet);
         details.EndOperation();
         StartAnalysis();
+        SetMessage("Operation annulee.", MessageTone.Quiet);
     }
 
     private void ReportFailure(string what, Exception exception)

@@ -1,0 +1,71 @@
+using Belvoro.Launcher.Core.Settings;
+using Belvoro.Launcher.Ui;
+using BrabeVio.App.UI.Chronique;
+using BrabeVio.Core.Settings;
+
+namespace Belvoro.Tests.Ui;
+
+public class LauncherRootTests
+{
+    [Fact]
+    public void StartsUnderTheSavedThemeAndTheCloseButtonEndsTheLoop()
+    {
+        using var sandbox = new Sandbox();
+        using var config = new TempFolder();
+        using var environment = StandIn.Environment(("XDG_CONFIG_HOME", config.Path), ("GODOT_EDITOR", "1"));
+        Assert.StartsWith(config.Path, LauncherSettings.DefaultFilePath);
+        sandbox.WriteSettings(settings => settings.ThemeName = "onyx");
+        Directory.CreateDirectory(Path.GetDirectoryName(LauncherSettings.DefaultFilePath)!);
+        File.Copy(sandbox.SettingsPath, LauncherSettings.DefaultFilePath);
+        ChroniqueTheme.SetTheme("Parchemin");
+
+        var code = StandIn.Run(() => new LauncherRoot(), async root =>
+        {
+            var screen = root.GetChildren().OfType<MainScreen>().Single();
+            Assert.Equal("Onyx", ChroniqueTheme.Active.Name);
+            await StandIn.Idle(screen);
+            Assert.Equal("INSTALLER", screen.PrimarySlot.ActionButton.Text);
+
+            StandIn.Press(screen.WindowCloseButton);
+            await StandIn.Frames(3);
+            throw new Xunit.Sdk.XunitException("la boucle tourne encore apres la fermeture");
+        });
+
+        Assert.Equal(0, code);
+        ChroniqueTheme.SetTheme("Parchemin");
+    }
+
+    [Fact]
+    public void PalettesFollowTheCatalogueAndTheActiveTheme()
+    {
+        Assert.Equal(ClientSettingsThemeCatalog.ThemeNames, ChroniquePalette.All.Select(palette => palette.Name));
+        Assert.Equal("Parchemin", ChroniquePalette.Default.Name);
+        var onyx = ChroniquePalette.ByName("ONYX")!;
+        Assert.Same(onyx, ChroniquePalette.ByName("onyx"));
+        Assert.Null(ChroniquePalette.ByName("Sepia"));
+        Assert.Equal(2, onyx.SurfaceGradient!.Stops.Length);
+        Assert.Null(onyx.InsetGradient);
+
+        ChroniqueTheme.SetTheme("Parchemin");
+        var parcheminInk = ChroniqueTheme.Ink;
+        ChroniqueTheme.SetTheme("onyx");
+        Assert.Equal(onyx.Ink, ChroniqueTheme.Ink);
+        Assert.NotEqual(parcheminInk, ChroniqueTheme.Ink);
+        ChroniqueTheme.SetTheme("Parchemin");
+    }
+
+    [Theory]
+    [InlineData("\"Onyx\": {", "\"Sepia\": {}, \"Onyx\": {")]
+    [InlineData("\"warning\": \"#e0b24a\"", "\"warning\": \"orange\"")]
+    [InlineData(",\n      \"warning\": \"#e0b24a\"", "")]
+    [InlineData("#2e2a26 0%", "#2e2a26 140%")]
+    public void TheCatalogueRefusesUnknownThemesAndBadRoles(string original, string replacement)
+    {
+        var json = File.ReadAllText(Path.Combine(StandIn.RepositoryRoot, "002_Belvoro", "src", "BrabeVio", "App", "UI", "Chronique", "chronique-themes.json"));
+        Assert.Contains(original, json);
+
+        Assert.Throws<InvalidDataException>(() => ClientSettingsThemeCatalog.Parse(json.Replace(original, replacement)));
+        Assert.Equal(("Onyx", "Parchemin", "Parchemin"),
+            (ClientSettingsThemeCatalog.NormalizeThemeName(" onyx "), ClientSettingsThemeCatalog.NormalizeThemeName(null), ClientSettingsThemeCatalog.NormalizeThemeName("Sepia")));
+    }
+}
