@@ -32,6 +32,11 @@ public sealed class HttpAccountService(Uri baseUri) : IAccountService
             // No connection was made, so nothing left the machine.
             return new AccountCreationResult(false, $"Le serveur de comptes est injoignable ({baseUri.Authority}).");
         }
+        catch (TaskCanceledException exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            // A timeout is a failure, not a cancel the user asked for.
+            throw new TimeoutException($"Le serveur de comptes ({baseUri.Authority}) n'a pas repondu a temps.", exception);
+        }
 
         using (response)
         {

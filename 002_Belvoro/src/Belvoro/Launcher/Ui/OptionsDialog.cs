@@ -90,8 +90,8 @@ internal sealed partial class OptionsDialog : Control
 
         updateRow = new OptionRow(
             "Mise a jour du launcher",
-            "Le launcher compare sa version a celle annoncee par l'index publie. Le remplacement automatique n'est pas cable : " +
-                "un launcher ne peut pas s'ecraser lui-meme en cours d'execution, la mise a jour reste donc manuelle.");
+            "Le launcher compare sa version a celle annoncee par l'index publie. Hors editeur, il se remplace au demarrage " +
+                "par la version publiee pour sa plateforme, puis redemarre.");
         themeRow = new OptionRow(
             "Theme de l'interface",
             "Habillage du launcher. Il lui est propre : changer le theme du jeu ne le suit pas, et changer celui-ci ne touche pas au jeu.");
