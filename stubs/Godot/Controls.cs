@@ -29,17 +29,11 @@ public static class TextServer
 {
     public enum AutowrapMode
     {
-        Off = 0,
-        Arbitrary = 1,
-        Word = 2,
         WordSmart = 3,
     }
 
     public enum OverrunBehavior
     {
-        NoTrimming = 0,
-        TrimChar = 1,
-        TrimWord = 2,
         TrimEllipsis = 3,
     }
 }
@@ -83,8 +77,6 @@ public class CanvasItem : Node
 
     public enum TextureFilterEnum
     {
-        ParentNode = 0,
-        Nearest = 1,
         Linear = 2,
         LinearWithMipmaps = 4,
     }
@@ -93,13 +85,9 @@ public class CanvasItem : Node
 
     public TextureFilterEnum TextureFilter { get; set; }
 
-    public bool TopLevel { get; set; }
-
-    public bool IsSetAsTopLevel() => TopLevel;
+    public bool IsSetAsTopLevel() => false;
 
     public void Hide() => Visible = false;
-
-    public void Show() => Visible = true;
 
     public bool IsVisibleInTree()
     {
@@ -141,10 +129,6 @@ public class CanvasItem : Node
     {
     }
 
-    public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false)
-    {
-    }
-
     public void DrawColoredPolygon(Vector2[] points, Color color)
     {
     }
@@ -164,14 +148,6 @@ public class CanvasItem : Node
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect)
     {
     }
-
-    public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null)
-    {
-    }
-
-    public void DrawString(Font font, Vector2 position, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null)
-    {
-    }
 }
 
 public class Control : CanvasItem
@@ -189,16 +165,10 @@ public class Control : CanvasItem
         BottomLeft = 2,
         BottomRight = 3,
         CenterLeft = 4,
-        CenterTop = 5,
         CenterRight = 6,
-        CenterBottom = 7,
         Center = 8,
-        LeftWide = 9,
         TopWide = 10,
-        RightWide = 11,
         BottomWide = 12,
-        VcenterWide = 13,
-        HcenterWide = 14,
         FullRect = 15,
     }
 
@@ -212,7 +182,6 @@ public class Control : CanvasItem
     public enum FocusModeEnum
     {
         None = 0,
-        Click = 1,
         All = 2,
     }
 
@@ -221,7 +190,6 @@ public class Control : CanvasItem
     {
         ShrinkBegin = 0,
         Fill = 1,
-        Expand = 2,
         ExpandFill = 3,
         ShrinkCenter = 4,
         ShrinkEnd = 8,
@@ -230,9 +198,7 @@ public class Control : CanvasItem
     public enum CursorShape
     {
         Arrow = 0,
-        Ibeam = 1,
         PointingHand = 2,
-        Cross = 3,
         Fdiagsize = 12,
         Move = 13,
     }
@@ -337,8 +303,6 @@ public class Control : CanvasItem
 
     public float OffsetBottom { get; set; }
 
-    public LayoutPreset AnchorsPreset { get; private set; }
-
     public MouseFilterEnum MouseFilter { get; set; }
 
     public FocusModeEnum FocusMode { get; set; }
@@ -353,18 +317,20 @@ public class Control : CanvasItem
 
     public bool ClipContents { get; set; }
 
-    /// <summary>Records the preset; without layout, sizes stay what code sets.</summary>
-    public void SetAnchorsAndOffsetsPreset(LayoutPreset preset) => AnchorsPreset = preset;
+    /// <summary>Without layout, sizes stay what code sets.</summary>
+    public void SetAnchorsAndOffsetsPreset(LayoutPreset preset)
+    {
+    }
 
-    public void SetAnchorsPreset(LayoutPreset preset) => AnchorsPreset = preset;
+    public void SetAnchorsPreset(LayoutPreset preset)
+    {
+    }
 
     public Rect2 GetRect() => new(Position, Size);
 
     public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
 
     public Vector2 GetLocalMousePosition() => DisplayServer.MouseGetPosition() - GlobalPosition;
-
-    public Vector2 GetGlobalMousePosition() => DisplayServer.MouseGetPosition();
 
     public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
 
@@ -397,10 +363,6 @@ public class Control : CanvasItem
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => themeOverrides["font_size/" + name] = fontSize;
 
     public void AddThemeIconOverride(StringName name, Texture2D texture) => themeOverrides["icon/" + name] = texture;
-
-    public StyleBox GetThemeStylebox(StringName name) => Theme<StyleBox>("stylebox/" + name) ?? new StyleBoxEmpty();
-
-    public Color GetThemeColor(StringName name) => themeOverrides.TryGetValue("color/" + name, out var color) ? (Color)color : Colors.White;
 
     public int GetThemeConstant(StringName name) => themeOverrides.TryGetValue("constant/" + name, out var constant) ? (int)constant : 0;
 
@@ -462,8 +424,6 @@ public class ScrollContainer : Container
     {
         Disabled = 0,
         Auto = 1,
-        ShowAlways = 2,
-        ShowNever = 3,
     }
 
     public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
@@ -486,21 +446,11 @@ public class TextureRect : Control
 {
     public enum ExpandModeEnum
     {
-        KeepSize = 0,
         IgnoreSize = 1,
-        FitWidth = 2,
-        FitWidthProportional = 3,
-        FitHeight = 4,
-        FitHeightProportional = 5,
     }
 
     public enum StretchModeEnum
     {
-        Scale = 0,
-        Tile = 1,
-        Keep = 2,
-        KeepCentered = 3,
-        KeepAspect = 4,
         KeepAspectCentered = 5,
         KeepAspectCovered = 6,
     }
@@ -510,10 +460,6 @@ public class TextureRect : Control
     public ExpandModeEnum ExpandMode { get; set; }
 
     public StretchModeEnum StretchMode { get; set; }
-
-    public bool FlipH { get; set; }
-
-    public bool FlipV { get; set; }
 }
 
 public class Label : Control
@@ -710,10 +656,6 @@ public class Timer : Node
 
     public bool Autostart { get; set; }
 
-    public bool IsStopped() => left <= 0;
-
-    public double TimeLeft => Math.Max(left, 0);
-
     public void Start(double timeSec = -1) => left = timeSec > 0 ? timeSec : WaitTime;
 
     public void Stop() => left = 0;
@@ -749,17 +691,11 @@ public class FileDialog : Window
 {
     public enum FileModeEnum
     {
-        OpenFile = 0,
-        OpenFiles = 1,
         OpenDir = 2,
-        OpenAny = 3,
-        SaveFile = 4,
     }
 
     public enum AccessEnum
     {
-        Resources = 0,
-        Userdata = 1,
         Filesystem = 2,
     }
 
@@ -795,9 +731,7 @@ public class Tween : GodotObject
 
     public enum EaseType
     {
-        In = 0,
         Out = 1,
-        InOut = 2,
     }
 
     private bool valid = true;
@@ -848,20 +782,16 @@ public class InputEventMouseButton : InputEventMouse
     public MouseButton ButtonIndex { get; set; }
 
     public bool Pressed { get; set; }
-
-    public bool DoubleClick { get; set; }
 }
 
 public class InputEventMouseMotion : InputEventMouse
 {
-    public Vector2 Relative { get; set; }
 }
 
 public enum Key
 {
     None = 0,
     Escape = 4194305,
-    Enter = 4194309,
 }
 
 public enum MouseButton
@@ -869,7 +799,4 @@ public enum MouseButton
     None = 0,
     Left = 1,
     Right = 2,
-    Middle = 3,
-    WheelUp = 4,
-    WheelDown = 5,
 }

@@ -177,8 +177,6 @@ public readonly struct Callable
 
     public static Callable From(Action action) => new(action);
 
-    public void Call() => action();
-
     public void CallDeferred() => MainLoop.Defer(action);
 }
 
@@ -251,8 +249,6 @@ public class Node : GodotObject
     public Node GetParent() => parent;
 
     public Collections.Array<Node> GetChildren() => new(children);
-
-    public int GetChildCount() => children.Count;
 
     public void AddChild(Node node)
     {
@@ -367,6 +363,7 @@ public class Node : GodotObject
 public class SceneTree : GodotObject
 {
     private readonly Func<Node> sceneFactory;
+    private Node currentScene;
 
     internal SceneTree(Func<Node> sceneFactory)
     {
@@ -387,8 +384,6 @@ public class SceneTree : GodotObject
 
     public Window Root { get; }
 
-    public Node CurrentScene { get; private set; }
-
     internal int? ExitCode { get; private set; }
 
     public void Quit(int exitCode = 0) => ExitCode ??= exitCode;
@@ -398,7 +393,7 @@ public class SceneTree : GodotObject
     {
         MainLoop.Defer(() =>
         {
-            CurrentScene?.Free();
+            currentScene?.Free();
             LoadScene();
         });
         return Error.Ok;
@@ -412,8 +407,8 @@ public class SceneTree : GodotObject
 
     private void LoadScene()
     {
-        CurrentScene = sceneFactory();
-        Root.AddChild(CurrentScene);
+        currentScene = sceneFactory();
+        Root.AddChild(currentScene);
     }
 }
 
@@ -591,6 +586,11 @@ public class Viewport : Node
     public void PushInput(InputEvent @event)
     {
         inputHandled = false;
+        if (@event is InputEventMouse mouse)
+        {
+            DisplayServer.MousePosition = new Vector2I((int)mouse.GlobalPosition.X, (int)mouse.GlobalPosition.Y);
+        }
+
         foreach (var node in SelfAndDescendants().Reverse().ToArray())
         {
             if (node.IsInsideTree())
@@ -612,14 +612,10 @@ public class Viewport : Node
 
 public class Window : Viewport
 {
-    private bool visible = true;
-
     public enum ModeEnum
     {
         Windowed = 0,
         Minimized = 1,
-        Maximized = 2,
-        Fullscreen = 3,
     }
 
     public new class SignalName : Viewport.SignalName
@@ -645,15 +641,9 @@ public class Window : Viewport
 
     public bool Borderless { get; set; }
 
-    public bool Visible
-    {
-        get => visible;
-        set => visible = value;
-    }
+    public bool Visible { get; set; } = true;
 
     public void Hide() => Visible = false;
-
-    public void Show() => Visible = true;
 
     public void PopupCentered(Vector2I minSize = default)
     {
@@ -754,10 +744,12 @@ public static class Time
     public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
 }
 
-/// <summary>No display: the mouse stays at the origin.</summary>
+/// <summary>No display: the mouse is where the last pushed mouse event put it.</summary>
 public static class DisplayServer
 {
-    public static Vector2I MouseGetPosition() => Vector2I.Zero;
+    internal static Vector2I MousePosition { get; set; }
+
+    public static Vector2I MouseGetPosition() => MousePosition;
 }
 
 /// <summary>No device: no button is ever held.</summary>

@@ -31,7 +31,6 @@ namespace Godot
 
         public virtual int GetHeight() => 0;
 
-        public Vector2 GetSize() => new(GetWidth(), GetHeight());
     }
 
     public class ImageTexture : Texture2D
@@ -43,8 +42,6 @@ namespace Godot
         public override int GetWidth() => image?.GetWidth() ?? 0;
 
         public override int GetHeight() => image?.GetHeight() ?? 0;
-
-        public Image GetImage() => image;
     }
 
     public class Image : Resource
@@ -155,8 +152,6 @@ namespace Godot
         public void SetContentMargin(Side margin, float offset) => contentMargins[(int)margin] = offset;
 
         public void SetContentMarginAll(float offset) => System.Array.Fill(contentMargins, offset);
-
-        public float GetContentMargin(Side margin) => contentMargins[(int)margin];
     }
 
     public class StyleBoxEmpty : StyleBox
@@ -165,17 +160,9 @@ namespace Godot
 
     public class StyleBoxFlat : StyleBox
     {
-        private readonly int[] borderWidths = new int[4];
-
         public Color BgColor { get; set; }
 
         public Color BorderColor { get; set; }
-
-        public Color ShadowColor { get; set; }
-
-        public int ShadowSize { get; set; }
-
-        public Vector2 ShadowOffset { get; set; }
 
         public int CornerRadiusTopLeft { get; set; }
 
@@ -187,14 +174,9 @@ namespace Godot
 
         public bool AntiAliasing { get; set; }
 
-        public bool DrawCenter { get; set; } = true;
+        public int BorderWidth { get; private set; }
 
-        public void SetBorderWidthAll(int width) => System.Array.Fill(borderWidths, width);
-
-        public int GetBorderWidth(Side margin) => borderWidths[(int)margin];
-
-        public void SetCornerRadiusAll(int radius) =>
-            CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomLeft = CornerRadiusBottomRight = radius;
+        public void SetBorderWidthAll(int width) => BorderWidth = width;
 
         public void SetExpandMarginAll(float size) => ExpandMargin = size;
 
@@ -208,8 +190,6 @@ namespace Godot
         public float TextureMargin { get; private set; }
 
         public float ExpandMargin { get; private set; }
-
-        public Color ModulateColor { get; set; } = Colors.White;
 
         public void SetTextureMarginAll(float size) => TextureMargin = size;
 

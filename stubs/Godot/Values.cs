@@ -183,7 +183,6 @@ public static class Colors
 {
     public static Color Transparent => new(1, 1, 1, 0);
     public static Color White => new(1, 1, 1);
-    public static Color Black => new(0, 0, 0);
 }
 
 public sealed class StringName : IEquatable<StringName>

@@ -2,6 +2,7 @@ using Belvoro.Launcher.Core.Settings;
 using Belvoro.Launcher.Ui;
 using BrabeVio.App.UI.Chronique;
 using BrabeVio.Core.Settings;
+using Godot;
 
 namespace Belvoro.Tests.Ui;
 
@@ -33,6 +34,31 @@ public class LauncherRootTests
 
         Assert.Equal(0, code);
         ChroniqueTheme.SetTheme("Parchemin");
+    }
+
+    [Fact]
+    public void TheTopBarMinimisesAndDragsTheWindow()
+    {
+        using var sandbox = new Sandbox();
+
+        StandIn.RunScreen(sandbox, async screen =>
+        {
+            var window = screen.GetWindow();
+            window.Position = new Vector2I(200, 100);
+            var viewport = screen.GetViewport();
+            viewport.PushInput(new InputEventMouseMotion { GlobalPosition = new Vector2(210, 105) });
+            screen.DragHandle.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
+            viewport.PushInput(new InputEventMouseMotion { GlobalPosition = new Vector2(250, 125) });
+            screen.DragHandle.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseMotion());
+            screen.DragHandle.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
+            viewport.PushInput(new InputEventMouseMotion { GlobalPosition = new Vector2(400, 400) });
+            screen.DragHandle.EmitSignal(Control.SignalName.GuiInput, new InputEventMouseMotion());
+            Assert.Equal(new Vector2I(240, 120), window.Position);
+
+            StandIn.Press(screen.WindowMinimizeButton);
+            Assert.Equal(Window.ModeEnum.Minimized, window.Mode);
+            await StandIn.Frames();
+        });
     }
 
     [Fact]
