@@ -12,14 +12,18 @@ namespace Belvoro.Launcher.Core.Content;
 /// </summary>
 public sealed class PackContentResolver(IContentSource source)
 {
+    /// <summary>
+    /// Packs usually share one manifest: each path is read once for the life of the resolver, so
+    /// a resolver serves one analysis of the source.
+    /// </summary>
+    private readonly Dictionary<string, Manifest> manifests = new(ContentPath.Comparer);
+
     public async Task<IReadOnlyList<ExpectedFile>> ResolveAsync(
         IReadOnlyList<RemotePack> packs,
         IProgress<PlanProgress>? progress,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(packs);
-        // Packs usually share one manifest: each path is read once for the whole call.
-        var manifests = new Dictionary<string, Manifest>(ContentPath.Comparer);
         var files = new List<ExpectedFile>();
         var packsDone = 0;
 

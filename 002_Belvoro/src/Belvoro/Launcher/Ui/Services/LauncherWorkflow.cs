@@ -104,8 +104,10 @@ internal sealed class LauncherWorkflow
         var index = await RemoteIndexReader.ReadAsync(source, RemoteIndexReader.DefaultFileName, cancellationToken).ConfigureAwait(false);
         var record = InstallRecord.Load(InstallDirectory);
         var selection = Settings.SelectedPackIds.ToArray();
-        var plan = await PlanAsync(source, index, selection, VerificationMode.SizeOnly, record, progress, cancellationToken).ConfigureAwait(false);
-        var everyPack = await new PackContentResolver(source).ResolveAsync(index.Packs, null, cancellationToken).ConfigureAwait(false);
+        // One resolver for the plan and the summaries, so each manifest is read once.
+        var resolver = new PackContentResolver(source);
+        var plan = await PlanAsync(resolver, index, selection, VerificationMode.SizeOnly, record, progress, cancellationToken).ConfigureAwait(false);
+        var everyPack = await resolver.ResolveAsync(index.Packs, null, cancellationToken).ConfigureAwait(false);
 
         var packs = index.Packs.Select(pack =>
         {
@@ -145,7 +147,7 @@ internal sealed class LauncherWorkflow
         var source = CreateSource();
         var index = await RemoteIndexReader.ReadAsync(source, RemoteIndexReader.DefaultFileName, cancellationToken).ConfigureAwait(false);
         var record = InstallRecord.Load(InstallDirectory);
-        var plan = await PlanAsync(source, index, Settings.SelectedPackIds.ToArray(), mode, record, planProgress, cancellationToken).ConfigureAwait(false);
+        var plan = await PlanAsync(new PackContentResolver(source), index, Settings.SelectedPackIds.ToArray(), mode, record, planProgress, cancellationToken).ConfigureAwait(false);
 
         Directory.CreateDirectory(plan.InstallDirectory);
         ((record ?? new InstallRecord(string.Empty, false, new Dictionary<string, string>())) with { Completed = false }).Save(plan.InstallDirectory);
@@ -164,9 +166,9 @@ internal sealed class LauncherWorkflow
         : new HttpContentSource(Settings.SourceUrl);
 
     private Task<InstallPlan> PlanAsync(
-        IContentSource source, RemoteIndex index, IReadOnlyList<string> selection, VerificationMode mode,
+        PackContentResolver resolver, RemoteIndex index, IReadOnlyList<string> selection, VerificationMode mode,
         InstallRecord? record, IProgress<PlanProgress>? progress, CancellationToken cancellationToken) =>
-        new InstallPlanner(source).CreatePlanAsync(index, selection, InstallDirectory, mode,
+        new InstallPlanner(resolver).CreatePlanAsync(index, selection, InstallDirectory, mode,
             record?.Files.Keys.ToArray(), record?.Files, progress, cancellationToken);
 
     private static string DescribeSelfUpdate(RemoteIndex index)
