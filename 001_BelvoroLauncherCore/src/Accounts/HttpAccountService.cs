@@ -11,8 +11,9 @@ public interface IAccountService
 
 /// <summary>
 /// Client de l'API de comptes : <c>POST {base}accounts</c> avec <c>{"login","password"}</c> ;
-/// la reponse porte <c>{"message"}</c>, le succes ou le motif du refus. Le mot de passe ne va
-/// que dans le corps de la requete : jamais journalise ni ecrit.
+/// la reponse porte <c>{"message"}</c>, le succes ou le motif du refus, leve en
+/// <see cref="HttpRequestException"/>. Seul un serveur injoignable rend <c>Success = false</c> :
+/// rien n'est parti. Le mot de passe ne va que dans le corps de la requete : jamais journalise ni ecrit.
 /// </summary>
 public sealed class HttpAccountService(Uri baseUri) : IAccountService
 {
@@ -51,9 +52,11 @@ public sealed class HttpAccountService(Uri baseUri) : IAccountService
                 // An answer that is not JSON keeps the generic text below.
             }
 
-            return new AccountCreationResult(
-                response.IsSuccessStatusCode,
-                message ?? $"Reponse inattendue du serveur de comptes ({(int)response.StatusCode}).");
+            message ??= $"Reponse inattendue du serveur de comptes ({(int)response.StatusCode}).";
+            // The request was sent, so a refusal is a failure, not a "nothing left" result.
+            return response.IsSuccessStatusCode
+                ? new AccountCreationResult(true, message)
+                : throw new HttpRequestException(message, null, response.StatusCode);
         }
     }
 

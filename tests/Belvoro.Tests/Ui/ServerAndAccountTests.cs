@@ -58,12 +58,12 @@ public class ServerAndAccountTests
 
             StandIn.Press(account.SubmitButton);
             await StandIn.Until(() => !account.SubmissionInFlight, "refus");
-            Assert.StartsWith("L'identifiant « joueuse » est deja pris.", account.ResultText);
+            Assert.Equal("Demande de creation impossible : L'identifiant « joueuse » est deja pris.", account.ResultText);
 
             server.Dispose();
             StandIn.Press(account.SubmitButton);
             await StandIn.Until(() => !account.SubmissionInFlight, "serveur arrete");
-            Assert.StartsWith($"Le serveur de comptes est injoignable (127.0.0.1:{apiPort}).", account.ResultText);
+            Assert.StartsWith($"Le serveur de comptes est injoignable (127.0.0.1:{apiPort}).\nAucune donnee n'a quitte", account.ResultText);
 
             screen.GetViewport().PushInput(new InputEventKey { Keycode = Key.Escape, Pressed = true });
             Assert.False(account.Visible);
