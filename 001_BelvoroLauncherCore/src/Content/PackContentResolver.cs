@@ -13,10 +13,13 @@ namespace Belvoro.Launcher.Core.Content;
 public sealed class PackContentResolver(IContentSource source)
 {
     /// <summary>
-    /// Packs usually share one manifest: each path is read once for the life of the resolver, so
-    /// a resolver serves one analysis of the source.
+    /// Packs usually share one manifest, and a plan and the pack summaries resolve the same packs:
+    /// each manifest and file list is read once for the life of the resolver, so a resolver serves
+    /// one analysis of the source.
     /// </summary>
     private readonly Dictionary<string, Manifest> manifests = new(ContentPath.Comparer);
+
+    private readonly Dictionary<string, IReadOnlyList<string>> fileLists = new(ContentPath.Comparer);
 
     public async Task<IReadOnlyList<ExpectedFile>> ResolveAsync(
         IReadOnlyList<RemotePack> packs,
@@ -34,12 +37,7 @@ public sealed class PackContentResolver(IContentSource source)
 
             if (pack.PathPrefixes.Count > 0)
             {
-                if (!manifests.TryGetValue(pack.ManifestPath, out var manifest))
-                {
-                    manifest = await ReadManifestAsync(pack.ManifestPath, cancellationToken).ConfigureAwait(false);
-                    manifests[pack.ManifestPath] = manifest;
-                }
-
+                var manifest = await ReadOnceAsync(manifests, pack.ManifestPath, ReadManifestAsync, cancellationToken).ConfigureAwait(false);
                 foreach (var entry in manifest.Files)
                 {
                     if (pack.PathPrefixes.Any(prefix => entry.Path.StartsWith(prefix, StringComparison.Ordinal)))
@@ -52,17 +50,10 @@ public sealed class PackContentResolver(IContentSource source)
 
             if (pack.FileListPath is not null)
             {
-                await using var stream = await source.OpenAsync(pack.FileListPath, cancellationToken).ConfigureAwait(false);
-                using var reader = new StreamReader(stream);
+                var names = await ReadOnceAsync(fileLists, pack.FileListPath, ReadFileListAsync, cancellationToken).ConfigureAwait(false);
                 var prefix = pack.FileListTargetPrefix.TrimEnd('/');
-                while (await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false) is { } line)
+                foreach (var name in names)
                 {
-                    var name = line.Trim();
-                    if (name.Length == 0)
-                    {
-                        continue;
-                    }
-
                     var path = prefix + "/" + name;
                     ContentPath.EnsureRelative(path);
                     // A listed name has no declared size or hash: only its presence can be checked.
@@ -75,6 +66,35 @@ public sealed class PackContentResolver(IContentSource source)
 
         progress?.Report(new PlanProgress(string.Empty, packsDone, packs.Count, 0, 0));
         return files;
+    }
+
+    private static async Task<T> ReadOnceAsync<T>(
+        Dictionary<string, T> cache, string path, Func<string, CancellationToken, Task<T>> read, CancellationToken cancellationToken)
+    {
+        if (!cache.TryGetValue(path, out var value))
+        {
+            value = await read(path, cancellationToken).ConfigureAwait(false);
+            cache[path] = value;
+        }
+
+        return value;
+    }
+
+    /// <summary>One name per line; blank lines are skipped.</summary>
+    private async Task<IReadOnlyList<string>> ReadFileListAsync(string path, CancellationToken cancellationToken)
+    {
+        await using var stream = await source.OpenAsync(path, cancellationToken).ConfigureAwait(false);
+        using var reader = new StreamReader(stream);
+        var names = new List<string>();
+        while (await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false) is { } line)
+        {
+            if (line.Trim() is { Length: > 0 } name)
+            {
+                names.Add(name);
+            }
+        }
+
+        return names;
     }
 
     private async Task<Manifest> ReadManifestAsync(string path, CancellationToken cancellationToken)
