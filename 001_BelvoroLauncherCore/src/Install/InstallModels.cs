@@ -1,8 +1,8 @@
 namespace Belvoro.Launcher.Core.Install;
 
 /// <summary>
-/// Full hashes every file on disk; SizeOnly trusts the hashes recorded at the last install and
-/// hashes only the files without a record.
+/// Full hashes every file on disk; SizeOnly checks the sizes, trusts the hashes recorded at the
+/// last install and hashes only the files without a record.
 /// </summary>
 public enum VerificationMode
 {

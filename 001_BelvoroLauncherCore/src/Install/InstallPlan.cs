@@ -148,14 +148,14 @@ public sealed class InstallPlanner
         if (!file.HashVerifiable)
             return FileState.UpToDate;
 
-        // In SizeOnly mode a recorded hash stands in for reading the file: it is compared with the
-        // expected hash. Without a record for this path, the file is hashed in full as in Full
-        // mode.
+        // In SizeOnly mode the size on disk and a recorded hash stand in for reading the file: the
+        // size must be the expected one and the record must match the expected hash. Without a
+        // record for this path, the file is hashed in full as in Full mode.
         if (mode == VerificationMode.SizeOnly
             && installedHashes is not null
             && installedHashes.TryGetValue(file.RelativePath, out string? recorded))
         {
-            return string.Equals(recorded, file.Sha256, StringComparison.OrdinalIgnoreCase)
+            return info.Length == file.Size && string.Equals(recorded, file.Sha256, StringComparison.OrdinalIgnoreCase)
                 ? FileState.UpToDate
                 : FileState.Corrupt;
         }

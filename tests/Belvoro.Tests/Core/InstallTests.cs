@@ -52,7 +52,7 @@ public class InstallTests
     {
         using var source = TempFolder.Source(Files);
         using var target = new TempFolder();
-        target.Write("base/game.txt", "altere");
+        target.Write("base/game.txt", "JEU");
         target.Write("base/data/level.txt", "altere");
         target.Write("music/theme.ogg", "autre chose");
         var (index, planner, _) = await OpenAsync(source);
@@ -67,6 +67,9 @@ public class InstallTests
         Assert.Equal(FileState.Corrupt, StateOf(full, "base/game.txt"));
         // A presence-only file is up to date whatever it holds.
         Assert.Equal(FileState.UpToDate, StateOf(full, "music/theme.ogg"));
+        // A recorded hash does not vouch for a file cut short since.
+        target.Write("base/game.txt", "je");
+        Assert.Equal(FileState.Corrupt, StateOf(await planner.CreatePlanAsync(index, [], target.Path, VerificationMode.SizeOnly, installedHashes: recorded), "base/game.txt"));
     }
 
     [Fact]
