@@ -78,6 +78,9 @@ public class LauncherRootTests
         Assert.Equal(onyx.Ink, ChroniqueTheme.Ink);
         Assert.NotEqual(parcheminInk, ChroniqueTheme.Ink);
         ChroniqueTheme.SetTheme("Parchemin");
+        // A corner ornament (2 px gap, 14 px) stays in the unstretched margin of a small radius.
+        var ornamented = ChroniqueMaterialStyleBox.Elevated(onyx.Ink, onyx.Ink, 180f, 4, 0, 0, 0, default, 0, 0, onyx.Ink);
+        Assert.Equal(16, ornamented.TextureMargin);
     }
 
     [Theory]

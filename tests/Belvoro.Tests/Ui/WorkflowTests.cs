@@ -27,6 +27,48 @@ public class WorkflowTests
     }
 
     [Fact]
+    public void AFailedFirstAnalysisIsRetriedFromTheButton()
+    {
+        using var sandbox = new Sandbox();
+        var index = Path.Combine(sandbox.SourcePath, "index.json");
+        File.Move(index, index + ".absent");
+
+        StandIn.RunScreen(sandbox, async screen =>
+        {
+            screen.Activate();
+            await StandIn.Until(() => !screen.HasWorkInFlight && !screen.PrimarySlot.ActionButton.Disabled, "echec de l'analyse");
+            Assert.StartsWith("Verification du jeu impossible", screen.StatusText);
+
+            File.Move(index + ".absent", index);
+            StandIn.Press(screen.PrimarySlot.ActionButton);
+            Assert.True(screen.PrimarySlot.IsWorking);
+            await StandIn.Idle(screen);
+            Assert.Equal(LauncherStage.NotInstalled, screen.LastAnalysis!.Stage);
+        });
+    }
+
+    [Fact]
+    public void ARestartOrAShutdownDuringAnAnalysisSettles()
+    {
+        using var sandbox = new Sandbox();
+        using var server = new StaticServer(sandbox.SourcePath) { HeldPath = "index.json" };
+        sandbox.WriteSettings(settings => (settings.SourceDirectory, settings.SourceUrl) = (string.Empty, server.Url));
+
+        StandIn.RunScreen(sandbox, async screen =>
+        {
+            screen.Activate();
+            await StandIn.Until(() => server.Held.Task.IsCompleted, "analyse en cours");
+            // The replaced analysis ends as cancelled and leaves the screen to the new one.
+            screen.RestartAnalysis();
+            await StandIn.Frames(10);
+            Assert.Equal("Verification du jeu…", screen.StatusText);
+
+            screen.RequestShutdown();
+            await StandIn.Until(() => !screen.HasWorkInFlight, "travail arrete", 5);
+        });
+    }
+
+    [Fact]
     public void InstallCopiesTheSelectedPacksThenOffersToPlayWhichStartsTheGame()
     {
         using var sandbox = new Sandbox();

@@ -58,6 +58,8 @@ internal sealed partial class DetailsPanel : PanelContainer
         rateRow.AddChild(cancel);
 
         fileValue.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+        // The file row takes the mouse so its tooltip can show a name cut by the ellipsis.
+        fileValue.MouseFilter = MouseFilterEnum.Pass;
 
         Clear();
     }
@@ -169,8 +171,7 @@ internal sealed partial class DetailsPanel : PanelContainer
         row.AddChild(name);
 
         ChroniqueTheme.StyleLabel(value, 16, ChroniqueTheme.InkStrong, ChroniqueTheme.BarlowSemiBold);
-        // The value labels ignore the mouse, but setting the tooltip in Report does not change
-        // this.
+        // The value labels ignore the mouse; the constructor lets the file row take it back.
         value.MouseFilter = MouseFilterEnum.Ignore;
         value.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         row.AddChild(value);

@@ -838,10 +838,11 @@ internal sealed partial class MainScreen : Control
 
     private void OnPrimaryPressed()
     {
-        // Nothing is offered before the first analysis finishes; the button is disabled then
-        // anyway.
+        // Before the first analysis finishes the button is disabled; once it has failed, the
+        // re-enabled button retries it.
         if (lastAnalysis is null)
         {
+            StartAnalysis();
             return;
         }
 
@@ -989,9 +990,16 @@ internal sealed partial class MainScreen : Control
     /// After a cancel the analysis reruns so the button reflects what remains on disk;
     /// StartAnalysis opens a new scope, so it must come after the cancelled one ended. The
     /// message follows it, so the busy state does not overwrite it before the analysis ends.
+    /// A scope replaced by a newer operation, or cancelled by shutdown, reruns nothing: the
+    /// screen belongs to that operation, or to teardown.
     /// </summary>
     private void OnWorkCancelled()
     {
+        if (workScope is { IsCancellationRequested: false } || lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+
         details.EndOperation();
         StartAnalysis();
         SetMessage("Operation annulee.", MessageTone.Quiet);
@@ -1016,8 +1024,10 @@ internal sealed partial class MainScreen : Control
     private CancellationTokenSource OpenWorkScope()
     {
         // Cancelling first means a late result of the previous operation arrives as cancelled and
-        // goes to its onCancelled, not to the success path.
+        // goes to its onCancelled, not to the success path. Disposing it drops its link to
+        // lifetime.
         workScope?.Cancel();
+        workScope?.Dispose();
         // Linked to lifetime so RequestShutdown cancels the current operation even if workScope is
         // later replaced.
         workScope = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);

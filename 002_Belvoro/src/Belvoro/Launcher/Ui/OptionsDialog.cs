@@ -403,6 +403,7 @@ internal sealed partial class OptionsDialog : Control
         {
             return;
         }
+        string previous = workflow.Settings.ThemeName;
         workflow.Settings.ThemeName = selected;
         try
         {
@@ -412,8 +413,9 @@ internal sealed partial class OptionsDialog : Control
         {
             SetStatus($"Theme non enregistre : {exception.Message}", ChroniqueTheme.Danger);
             GD.PushError($"[Belvoro] Enregistrement du theme : {exception}");
-            // After a failed save the picker goes back to the name held in the settings, so it
-            // does not show a theme that is not in use.
+            // After a failed save the settings and the picker go back to the theme in use, so
+            // neither shows nor later saves a theme that was not applied.
+            workflow.Settings.ThemeName = previous;
             SyncThemePicker();
             return;
         }
@@ -754,7 +756,9 @@ internal sealed partial class OptionsDialog : Control
         // reflect the new folder.
         RefreshFromSettings();
         SetStatus("Reglages enregistres. Nouvelle analyse en cours…", ChroniqueTheme.InkMuted);
+        // As for a pack, the controls lock while the new analysis runs.
         screen.RestartAnalysis();
+        RefreshAvailability();
     }
 
     private void RefreshFromSettings()

@@ -177,9 +177,9 @@ internal static class ChroniqueMaterialStyleBox
             Cache[cacheKey] = texture;
         }
 
-        // The texture margin keeps the corner, ring and shadow pixels unstretched, and leaves only
-        // the flat middle band to scale.
-        var margin = maxRadius + ringTotal + shadowMargin;
+        // The texture margin keeps the corner, ornament (2 px gap and 14 px), ring and shadow
+        // pixels unstretched, and leaves only the flat middle band to scale.
+        var margin = Math.Max(maxRadius, cornerOrnament is null ? 0 : 16) + ringTotal + shadowMargin;
         var box = new StyleBoxTexture { Texture = texture };
         box.SetTextureMarginAll(margin);
         if (shadowMargin > 0)
