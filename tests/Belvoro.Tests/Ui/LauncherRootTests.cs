@@ -90,7 +90,7 @@ public class LauncherRootTests
     [InlineData("#2e2a26 0%", "#2e2a26 140%")]
     public void TheCatalogueRefusesUnknownThemesAndBadRoles(string original, string replacement)
     {
-        var json = File.ReadAllText(Path.Combine(StandIn.RepositoryRoot, "002_Belvoro", "src", "BrabeVio", "App", "UI", "Chronique", "chronique-themes.json"));
+        var json = File.ReadAllText(Path.Combine(StandIn.RepositoryRoot, "Belvoro", "src", "BrabeVio", "App", "UI", "Chronique", "chronique-themes.json"));
         Assert.Contains(original, json);
 
         Assert.Throws<InvalidDataException>(() => ClientSettingsThemeCatalog.Parse(json.Replace(original, replacement)));

@@ -16,7 +16,7 @@ internal static class StandIn
 
     public static string RepositoryRoot { get; } = FindRoot();
 
-    public static string ResourceRoot => Path.Combine(RepositoryRoot, "002_Belvoro", "src", "Belvoro");
+    public static string ResourceRoot => Path.Combine(RepositoryRoot, "Belvoro", "src", "Belvoro");
 
     /// <summary>
     /// Runs the loop on this thread with the scene; the scenario starts on the first frame and the
@@ -150,7 +150,7 @@ internal sealed class Sandbox : IDisposable
 
     public Sandbox()
     {
-        CopyDirectory(Path.Combine(StandIn.RepositoryRoot, "002_Belvoro", "sample-source"), SourcePath);
+        CopyDirectory(Path.Combine(StandIn.RepositoryRoot, "Belvoro", "sample-source"), SourcePath);
         WriteSettings(settings => settings.GameExecutablePath = "base/jeu.sh");
     }
 

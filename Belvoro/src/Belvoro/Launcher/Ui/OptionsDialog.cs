@@ -152,9 +152,9 @@ internal sealed partial class OptionsDialog : Control
             ("packs — synthese", packsSummary),
             ("repertoire — installation", installRow)
         };
-        foreach (KeyValuePair<OptionsTab, Button> filet in navButtons)
+        foreach (KeyValuePair<OptionsTab, Button> navButton in navButtons)
         {
-            nodes.Add(($"navigation — {filet.Key}", filet.Value));
+            nodes.Add(($"navigation — {navButton.Key}", navButton.Value));
         }
         foreach (KeyValuePair<OptionsTab, ScrollContainer> page in pages)
         {
@@ -425,7 +425,7 @@ internal sealed partial class OptionsDialog : Control
         GetTree().ReloadCurrentScene();
     }
 
-    private static readonly ValueTuple<string, string>[] FallbackLabels = new[]
+    private static readonly (string Id, string Label)[] FallbackLabels = new[]
     {
         ("base", "Socle du jeu"),
         ("hd", "Textures HD"),
@@ -547,9 +547,9 @@ internal sealed partial class OptionsDialog : Control
 
     private static string FallbackLabelFor(string id)
     {
-        // When no entry matches, FirstOrDefault returns a default tuple whose Item2 is null, so
+        // When no entry matches, FirstOrDefault returns a default tuple whose Label is null, so
         // the raw id is shown as the label.
-        return FallbackLabels.FirstOrDefault(entry => string.Equals(entry.Item1, id, StringComparison.Ordinal)).Item2 ?? id;
+        return FallbackLabels.FirstOrDefault(entry => string.Equals(entry.Id, id, StringComparison.Ordinal)).Label ?? id;
     }
 
     private bool SameIds(IReadOnlyList<PackLine> lines)

@@ -431,16 +431,16 @@ internal sealed partial class SelfTest : Node
 
         // Measured while the working state is shown, so the declared window floor is checked
         // against this state's layout.
-        var exigeX = screen.LayoutRoot.GetCombinedMinimumSize();
+        var minimumRequired = screen.LayoutRoot.GetCombinedMinimumSize();
         var viewport = GetViewport().GetVisibleRect().Size;
-        GD.Print($"[adaptatif] minimum exige : {exigeX.X:0}x{exigeX.Y:0} — plancher declare : "
+        GD.Print($"[adaptatif] minimum exige : {minimumRequired.X:0}x{minimumRequired.Y:0} — plancher declare : "
                  + $"{LauncherRoot.MinimumWindowSize.X}x{LauncherRoot.MinimumWindowSize.Y} — viewport courant : {viewport.X:0}x{viewport.Y:0}");
         // Either axis below the required minimum fails; the current viewport size is only logged,
         // never compared.
-        if (LauncherRoot.MinimumWindowSize.X < exigeX.X || LauncherRoot.MinimumWindowSize.Y < exigeX.Y)
+        if (LauncherRoot.MinimumWindowSize.X < minimumRequired.X || LauncherRoot.MinimumWindowSize.Y < minimumRequired.Y)
         {
             Fail($"[adaptatif] plancher trop bas : {LauncherRoot.MinimumWindowSize.X}x{LauncherRoot.MinimumWindowSize.Y} "
-                 + $"sous le minimum exige {exigeX.X:0}x{exigeX.Y:0}");
+                 + $"sous le minimum exige {minimumRequired.X:0}x{minimumRequired.Y:0}");
         }
     }
 
@@ -822,10 +822,10 @@ internal sealed partial class SelfTest : Node
         }
 
         var summaryPorteLaMention = options.PacksSummaryText.Contains("presence", StringComparison.OrdinalIgnoreCase);
-        var lastTarget = screen.LastAnalysis;
+        var lastAnalysis = screen.LastAnalysis;
         // A null LastAnalysis counts as no unverifiable files, so a summary mentioning presence
         // then fails.
-        var mesurePresence = lastTarget is not null && lastTarget.UnverifiableCount > 0;
+        var mesurePresence = lastAnalysis is not null && lastAnalysis.UnverifiableCount > 0;
         if (summaryPorteLaMention != mesurePresence)
         {
             Fail(mesurePresence
@@ -1555,13 +1555,13 @@ internal sealed partial class SelfTest : Node
         var unverifiable = stage == LauncherStage.UpdateAvailable ? 12 : 0;
         // The empty string marks states where nothing was installed before; the others claim an
         // earlier install.
-        var olderSinceLastInstall = stage is LauncherStage.SourceMissing or LauncherStage.NotInstalled
+        var installedVersion = stage is LauncherStage.SourceMissing or LauncherStage.NotInstalled
             ? string.Empty
             : "0.1.0";
 
         return new AnalysisResult(
             stage, reason, packs, filesToCopy, bytesToCopy, 0, unverifiable,
-            "0.1.0", olderSinceLastInstall, null);
+            "0.1.0", installedVersion, null);
     }
 
     private List<string> OutsideScreen()

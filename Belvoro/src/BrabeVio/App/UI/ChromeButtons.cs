@@ -294,13 +294,13 @@ internal static class ChromeButtons
             return cached;
         }
 
-        const string viewBox =
+        const string svgWithShadow =
             "<svg xmlns='http://www.w3.org/2000/svg' width='14' height='14' viewBox='0 0 14 14'>" +
             // Offset shadow layer beneath the pin.
             "<path fill='#3a2a18' fill-opacity='0.35' fill-rule='evenodd' " +
             "d='M7 2.1 C4.5 2.1 2.7 3.9 2.7 6.2 C2.7 8.9 7 13.4 7 13.4 C7 13.4 11.3 8.9 11.3 6.2 C11.3 3.9 9.5 2.1 7 2.1 Z M7 4.5 A1.7 1.7 0 1 0 7 7.9 A1.7 1.7 0 1 0 7 4.5 Z'/>";
         // Head plus a centred round hole (even-odd).
-        string svg = viewBox +
+        string svg = svgWithShadow +
             "<path fill='#" + hex + "' fill-rule='evenodd' " +
             "d='M7 1.5 C4.5 1.5 2.7 3.3 2.7 5.6 C2.7 8.3 7 12.8 7 12.8 C7 12.8 11.3 8.3 11.3 5.6 C11.3 3.3 9.5 1.5 7 1.5 Z M7 3.9 A1.7 1.7 0 1 0 7 7.3 A1.7 1.7 0 1 0 7 3.9 Z'/>" +
             "</svg>";

@@ -424,16 +424,16 @@ internal static partial class ChroniqueTheme
         button.AddThemeColorOverride("font_pressed_color", ink);
         button.AddThemeColorOverride("font_focus_color", ink);
         var radii = new ChroniqueCornerRadii(6, 6, 6, 6);
-        Color app = Surface2;
+        Color fill = Surface2;
         button.AddThemeStyleboxOverride(
             "normal", ChroniqueMaterialStyleBox.Linear(
-                app, app.Darkened(0.06f), 180, radii, 0, Array.Empty<(int, Color)>()));
+                fill, fill.Darkened(0.06f), 180, radii, 0, Array.Empty<(int, Color)>()));
         button.AddThemeStyleboxOverride(
             "hover", ChroniqueMaterialStyleBox.Linear(
-                app.Lightened(0.08f), app, 180, radii, 0, Array.Empty<(int, Color)>()));
+                fill.Lightened(0.08f), fill, 180, radii, 0, Array.Empty<(int, Color)>()));
         button.AddThemeStyleboxOverride(
             "pressed", ChroniqueMaterialStyleBox.Linear(
-                app.Darkened(0.08f), app.Darkened(0.14f), 180, radii, 0,
+                fill.Darkened(0.08f), fill.Darkened(0.14f), 180, radii, 0,
                 Array.Empty<(int, Color)>()));
         // An empty focus box removes the focus outline.
         button.AddThemeStyleboxOverride("focus", new StyleBoxEmpty());
@@ -533,11 +533,11 @@ internal static partial class ChroniqueTheme
     {
         if (!active)
             return CreateBox(Colors.Transparent, Colors.Transparent, 8, 0, 10);
-        var act = InkStrong;
+        var activeFill = InkStrong;
         // The active fill is the strong ink at 10 % opacity, the hover fill at 5 %, so hovering
         // reads lighter than a selected tab.
-        act.A = 0.10f;
-        return CreateBox(act, Colors.Transparent, 8, 0, 10);
+        activeFill.A = 0.10f;
+        return CreateBox(activeFill, Colors.Transparent, 8, 0, 10);
     }
 
     /// <summary>Fond d'onglet au survol : encre à 5 %.</summary>
@@ -567,11 +567,11 @@ internal static partial class ChroniqueTheme
         button.AddThemeColorOverride("font_hover_pressed_color", ink);
         // The same box serves normal and pressed, so pressing an inactive tab shows no fill until
         // it is marked active.
-        StyleBox active2 = TabBox(active);
+        StyleBox tabBox = TabBox(active);
         StyleBox hover = TabHoverBox();
-        button.AddThemeStyleboxOverride("normal", active2);
+        button.AddThemeStyleboxOverride("normal", tabBox);
         button.AddThemeStyleboxOverride("hover", hover);
-        button.AddThemeStyleboxOverride("pressed", active2);
+        button.AddThemeStyleboxOverride("pressed", tabBox);
         button.AddThemeStyleboxOverride("focus", new StyleBoxEmpty());
     }
 

@@ -15,7 +15,7 @@ internal sealed partial class HudSectionDivider : Godot.Control
     public override void _Draw()
     {
         var color = _color;
-        var fadeOut = color.A;
+        var baseAlpha = color.A;
         var height = Godot.Mathf.CeilToInt(Size.Y);
         for (var y = 0; y < height; y++)
         {
@@ -25,7 +25,7 @@ internal sealed partial class HudSectionDivider : Godot.Control
             // the last 34%; row 0 and the last row get zero.
             var fade = ratio < 0.34f ? ratio / 0.34f : ratio > 0.66f ? (1f - ratio) / 0.34f : 1f;
             var shade = color;
-            shade.A = Godot.Mathf.Clamp(fade, 0f, 1f) * fadeOut;
+            shade.A = Godot.Mathf.Clamp(fade, 0f, 1f) * baseAlpha;
             DrawRect(new Godot.Rect2(0f, y, Size.X, 1f), shade, true);
         }
     }
