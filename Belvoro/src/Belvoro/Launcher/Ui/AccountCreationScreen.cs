@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Godot;
 using BrabeVio.App.UI.Chronique;
 using Belvoro.Launcher.Core.Accounts;
@@ -425,7 +426,7 @@ internal sealed partial class AccountCreationScreen : Control
     /// First throws if a field has no block. All three AccountField values are built in the
     /// constructor, so every lookup finds a block.
     /// </summary>
-    private FieldBlock BlockFor(AccountField field) => System.Linq.Enumerable.First(blocks, block => block.Field == field);
+    private FieldBlock BlockFor(AccountField field) => blocks.First(block => block.Field == field);
 
     private void ClearForm()
     {

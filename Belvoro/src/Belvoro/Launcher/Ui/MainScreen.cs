@@ -373,7 +373,7 @@ internal sealed partial class MainScreen : Control
 
         var buttons = NewRow(WindowButtonSpacing);
         buttons.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-        buttons.AddThemeConstantOverride("separation", (int)WindowButtonSpacing);
+        buttons.AddThemeConstantOverride("separation", WindowButtonSpacing);
         row.AddChild(buttons);
         buttons.CustomMinimumSize = new Vector2(0, BarButtonSize);
 
@@ -1011,7 +1011,7 @@ internal sealed partial class MainScreen : Control
         // With no analysis yet the button falls back to the NotInstalled label; it is re-enabled
         // so the user can retry.
         primarySlot.ShowAction(ActionTextFor(lastAnalysis?.Stage ?? LauncherStage.NotInstalled),
-            enabled: true, hint: $"Relancer l'operation.");
+            enabled: true, hint: "Relancer l'operation.");
         // The short text stays in the label; the exception message only goes into the tooltip.
         SetMessage($"{what}. Reessaie ; le detail s'affiche au survol.", MessageTone.Faulty, exception.Message);
         GD.PushError($"[Belvoro] {what} : {exception}");

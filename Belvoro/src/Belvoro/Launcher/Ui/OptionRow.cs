@@ -11,6 +11,6 @@ internal sealed partial class OptionRow : OptionRowBase
     public OptionRow(string caption, string description) : base(caption, description) { }
 
     /// <summary>Caller-supplied body control + its reserved size.</summary>
-    public new void Attach(Control control, Vector2 size)
+    public void Attach(Control control, Vector2 size)
         => AttachToBody(control, size);
 }
