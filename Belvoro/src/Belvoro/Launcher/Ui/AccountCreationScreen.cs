@@ -213,7 +213,7 @@ internal sealed partial class AccountCreationScreen : Control
 
         // The width adds 28, matching the card padding, to the form minimum. Example: 480 + 28 =
         // 508.
-        ModalLayout.HugContent(formScroll, pad, FormMinimumWidth + 28.0f);
+        ModalLayout.HugContent(formScroll, pad, FormMinimumWidth + CardPadding);
 
         // Renvoi vers le jeu : la connexion ne se fait pas dans le launcher.
         StyleLabel(notice,

@@ -28,7 +28,7 @@ internal sealed partial class DetailsPanel : PanelContainer
 
     public DetailsPanel()
     {
-        AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateBox(ChroniqueTheme.Inset, ChroniqueTheme.BorderSoft, radius: 10, borderWidth: 1, contentMargin: 0f));
+        AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateBox(ChroniqueTheme.Inset, ChroniqueTheme.BorderSoft, radius: ChroniqueTheme.InsetCornerRadius, borderWidth: 1, contentMargin: 0f));
 
         var body = new MarginContainer { MouseFilter = MouseFilterEnum.Ignore };
         body.AddThemeConstantOverride("margin_left", (int)SideMargin);

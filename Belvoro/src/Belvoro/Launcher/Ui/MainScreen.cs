@@ -469,7 +469,7 @@ internal sealed partial class MainScreen : Control
         card.Name = "Card";
         card.SizeFlagsVertical = SizeFlags.ShrinkEnd;
         card.AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateSurfaceBox(
-            ChroniqueTheme.Surface, ChroniqueTheme.Filet, 14, CardBorderWidth, 0f, ChroniqueTheme.SurfaceGradient));
+            ChroniqueTheme.Surface, ChroniqueTheme.Filet, ChroniqueTheme.PrimaryCardCornerRadius, CardBorderWidth, 0f, ChroniqueTheme.SurfaceGradient));
         parent.AddChild(card);
 
         var margin = NewMargin(CardSideMargin, CardVerticalMargin, CardSideMargin, CardVerticalMargin);

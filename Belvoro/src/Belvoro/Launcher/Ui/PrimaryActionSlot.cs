@@ -59,8 +59,8 @@ internal sealed partial class PrimaryActionSlot : Control
         // The bar and the percent label let clicks pass, so they never take input meant for the
         // slot while it is working.
         progress.MouseFilter = MouseFilterEnum.Ignore;
-        progress.AddThemeStyleboxOverride("background", ChroniqueTheme.CreateBox(ChroniqueTheme.Track, ChroniqueTheme.Border, 11, 1));
-        progress.AddThemeStyleboxOverride("fill", ChroniqueTheme.CreateBox(ChroniqueTheme.Accent, ChroniqueTheme.AccentBorder, 11));
+        progress.AddThemeStyleboxOverride("background", ChroniqueTheme.CreateBox(ChroniqueTheme.Track, ChroniqueTheme.Border, ChroniqueTheme.RailButtonCornerRadius, 1));
+        progress.AddThemeStyleboxOverride("fill", ChroniqueTheme.CreateBox(ChroniqueTheme.Accent, ChroniqueTheme.AccentBorder, ChroniqueTheme.RailButtonCornerRadius));
         progress.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         progress.Visible = false;
         AddChild(progress);
@@ -122,10 +122,10 @@ internal sealed partial class PrimaryActionSlot : Control
         button.AddThemeColorOverride("font_hover_color", ChroniqueTheme.OnWood);
         button.AddThemeColorOverride("font_pressed_color", ChroniqueTheme.OnWood);
         button.AddThemeColorOverride("font_disabled_color", ChroniqueTheme.InkMuted);
-        button.AddThemeStyleboxOverride("normal", ChroniqueTheme.CreateBox(ChroniqueTheme.Wood, ChroniqueTheme.AccentBorder, 11, PlateBorderWidth));
-        button.AddThemeStyleboxOverride("hover", ChroniqueTheme.CreateBox(ChroniqueTheme.AccentDeep, ChroniqueTheme.Accent, 11, PlateBorderWidth));
-        button.AddThemeStyleboxOverride("pressed", ChroniqueTheme.CreateBox(ChroniqueTheme.HeaderLine, ChroniqueTheme.AccentBorder, 11, PlateBorderWidth));
+        button.AddThemeStyleboxOverride("normal", ChroniqueTheme.CreateBox(ChroniqueTheme.Wood, ChroniqueTheme.AccentBorder, ChroniqueTheme.RailButtonCornerRadius, PlateBorderWidth));
+        button.AddThemeStyleboxOverride("hover", ChroniqueTheme.CreateBox(ChroniqueTheme.AccentDeep, ChroniqueTheme.Accent, ChroniqueTheme.RailButtonCornerRadius, PlateBorderWidth));
+        button.AddThemeStyleboxOverride("pressed", ChroniqueTheme.CreateBox(ChroniqueTheme.HeaderLine, ChroniqueTheme.AccentBorder, ChroniqueTheme.RailButtonCornerRadius, PlateBorderWidth));
         // The disabled state uses a hatched box and a muted border instead of the wood plate.
-        button.AddThemeStyleboxOverride("disabled", ChroniqueMaterialStyleBox.Hatched(ChroniqueTheme.DeepNeutral, new Color(ChroniqueTheme.InkMuted, HatchAlpha), ChroniqueTheme.BorderSoft, 11));
+        button.AddThemeStyleboxOverride("disabled", ChroniqueMaterialStyleBox.Hatched(ChroniqueTheme.DeepNeutral, new Color(ChroniqueTheme.InkMuted, HatchAlpha), ChroniqueTheme.BorderSoft, ChroniqueTheme.RailButtonCornerRadius));
     }
 }

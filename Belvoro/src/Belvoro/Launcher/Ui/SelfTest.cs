@@ -1420,16 +1420,16 @@ internal sealed partial class SelfTest : Node
             await WaitFrames(2);
             var page = options.PageFor(tab);
             var needed = options.PageContentFor(tab).GetCombinedMinimumSize().Y;
-            // Expected height is the content height capped at 430: content of 300 expects 300,
+            // Expected height is the content height capped at PageMaximumHeight (430): content of 300 expects 300,
             // content of 600 expects 430.
-            var cap = Mathf.Min(needed, 430f);
+            var cap = Mathf.Min(needed, OptionsDialog.PageMaximumHeight);
             var reserved = page.CustomMinimumSize.Y;
             GD.Print($"[geometrie] page {tab,-13} : contenu exige {needed:0} — page declare {reserved:0} (attendu {cap:0})");
             // A difference of up to one pixel either way is tolerated.
             if (Mathf.Abs(reserved - cap) > GeometryTolerance)
             {
                 Fail($"[geometrie] page {tab} : declare {reserved:0} pour un contenu qui exige {needed:0} "
-                     + $"(plafond {430f:0}) — hauteur reservee obsolete");
+                     + $"(plafond {OptionsDialog.PageMaximumHeight:0}) — hauteur reservee obsolete");
             }
         }
     }
@@ -1445,14 +1445,14 @@ internal sealed partial class SelfTest : Node
         var tab = options.ActiveTab;
         var page = options.PageFor(tab);
         var needed = options.PageContentFor(tab).GetCombinedMinimumSize().Y;
-        var cap = Mathf.Min(needed, 430f);
+        var cap = Mathf.Min(needed, OptionsDialog.PageMaximumHeight);
         var reserved = page.CustomMinimumSize.Y;
         GD.Print($"[geometrie] premiere ouverture, onglet {tab,-13} : contenu exige {needed:0} — page "
                  + $"declare {reserved:0} (attendu {cap:0})");
         if (Mathf.Abs(reserved - cap) > GeometryTolerance)
         {
             Fail($"[geometrie] premiere ouverture, onglet {tab} : declare {reserved:0} pour un contenu qui "
-                 + $"exige {needed:0} (plafond {430f:0}) — la modale s'ouvre "
+                 + $"exige {needed:0} (plafond {OptionsDialog.PageMaximumHeight:0}) — la modale s'ouvre "
                  + "encore sur une hauteur figee, sans meme avoir change d'onglet");
         }
     }

@@ -36,9 +36,9 @@ namespace BrabeVio.App.UI.Chronique
             // divider sits directly under the band.
             content.AddThemeConstantOverride("separation", 0);
             margins.AddChild(content);
-            // The radius is 18 minus the frame margin, so 17 here; changing frameMargin changes
+            // The radius is the window corner radius (18) minus the frame margin, so 17 here; changing frameMargin changes
             // the header's corner radius too.
-            var header = BuildTitleBand(title, onClose, 18 - frameMargin);
+            var header = BuildTitleBand(title, onClose, ChroniqueTheme.WindowCornerRadius - frameMargin);
             content.AddChild(header.Band);
             // It is one pixel tall and ignores the mouse, so it never takes clicks meant for the
             // band or the body.
@@ -105,7 +105,7 @@ namespace BrabeVio.App.UI.Chronique
             band.OffsetRight = -inset;
             band.OffsetTop = inset;
             // 18 - 1 = 17, the same radius as the dialog header.
-            band.AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateWindowHeaderBox(18 - inset));
+            band.AddThemeStyleboxOverride("panel", ChroniqueTheme.CreateWindowHeaderBox(ChroniqueTheme.WindowCornerRadius - inset));
             ChroniqueTheme.StyleLabel(title, 20, ChroniqueTheme.OnWood, ChroniqueTheme.Display);
             title.AddThemeColorOverride("font_shadow_color", ChroniqueTheme.HeaderLine with { A = 0.6f });
             title.AddThemeConstantOverride("shadow_offset_x", 0);

@@ -233,16 +233,18 @@ internal static partial class ChroniqueTheme
 
     /// <summary>
     /// Échelle commune des tailles de police. <c>Scaled</c> applique cette
-    /// échelle et ne descend jamais sous <c>InsetCornerRadius</c> pixels.
+    /// échelle et ne descend jamais sous <c>MinimumFontSize</c> pixels.
     /// </summary>
     public const float ModernFontScale = 0.85f;
+
+    private const int MinimumFontSize = 10;
 
     /// <summary>
     /// Example: 17 × 0.85 = 14.45 rounds to 14; 11 × 0.85 = 9.35 rounds to 9 and is raised to the
     /// 10 px floor.
     /// </summary>
     public static int Scaled(int fontSize) =>
-        Math.Max(InsetCornerRadius, (int)Math.Round(fontSize * ModernFontScale));
+        Math.Max(MinimumFontSize, (int)Math.Round(fontSize * ModernFontScale));
 
     public const int RingWidth = 1;
     private static readonly int[] ModernRadiusSteps = { 4, 8, 12, 16, 18 };
@@ -376,7 +378,7 @@ internal static partial class ChroniqueTheme
     /// Panneau intérieur, sous la carte principale dans la hiérarchie des surfaces.
     /// </summary>
     public static StyleBox CreateCardBox() =>
-        CreateElevatedBox(16, HudBandCornerRadius, 3, 0.38f, Rings());
+        CreateElevatedBox(16, 12, 3, 0.38f, Rings());
 
     /// <summary>
     /// Module de la bande HUD : surface portée avec filet et ombre légère.
@@ -481,7 +483,7 @@ internal static partial class ChroniqueTheme
     /// Bulle du tooltip : surface portée, filet d'accent à 55 % et ombre douce.
     /// </summary>
     public static StyleBox CreateTooltipBox(int radius = 14) =>
-        CreateElevatedBox(radius, InsetCornerRadius, 3, 0.35f,
+        CreateElevatedBox(radius, 10, 3, 0.35f,
             (RingWidth, new Color(Accent, 0.55f)));
 
     /// <summary>Menu contextuel : panneau de surface, survol en accent doux.</summary>
