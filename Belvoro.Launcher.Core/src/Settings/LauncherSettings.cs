@@ -7,9 +7,7 @@ using Belvoro.Launcher.Core.Json;
 namespace Belvoro.Launcher.Core.Settings;
 
 /// <summary>
-/// Reglages persistes du launcher. Modele serialisable uniquement : le chargement
-/// et la sauvegarde sur disque vivent ici, mais leur cablage dans l'app est fait
-/// par le proprietaire du bootstrap.
+/// Reglages persistes du launcher : le chargement et la sauvegarde sur disque vivent ici.
 /// </summary>
 public sealed class LauncherSettings
 {
