@@ -1420,8 +1420,8 @@ internal sealed partial class SelfTest : Node
             await WaitFrames(2);
             var page = options.PageFor(tab);
             var needed = options.PageContentFor(tab).GetCombinedMinimumSize().Y;
-            // Expected height is the content height capped at PageMaximumHeight (430): content of 300 expects 300,
-            // content of 600 expects 430.
+            // Expected height is the content height capped at PageMaximumHeight (430): content of
+            // 300 expects 300, content of 600 expects 430.
             var cap = Mathf.Min(needed, OptionsDialog.PageMaximumHeight);
             var reserved = page.CustomMinimumSize.Y;
             GD.Print($"[geometrie] page {tab,-13} : contenu exige {needed:0} — page declare {reserved:0} (attendu {cap:0})");

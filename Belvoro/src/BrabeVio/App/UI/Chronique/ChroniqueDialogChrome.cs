@@ -36,8 +36,8 @@ namespace BrabeVio.App.UI.Chronique
             // divider sits directly under the band.
             content.AddThemeConstantOverride("separation", 0);
             margins.AddChild(content);
-            // The radius is the window corner radius (18) minus the frame margin, so 17 here; changing frameMargin changes
-            // the header's corner radius too.
+            // The radius is the window corner radius (18) minus the frame margin, so 17 here;
+            // changing frameMargin changes the header's corner radius too.
             var header = BuildTitleBand(title, onClose, ChroniqueTheme.WindowCornerRadius - frameMargin);
             content.AddChild(header.Band);
             // It is one pixel tall and ignores the mouse, so it never takes clicks meant for the
